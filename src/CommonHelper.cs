@@ -2,7 +2,6 @@ using CERTENROLLLib;
 using Microsoft.Win32;
 using PrxCertificateLib;
 using ProxyDbHelper;
-using ProxyLog;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -137,7 +136,7 @@ namespace ProxyHelperManaged
 					// The FQDN is escaped so characters such as commas or plus signs cannot split
 					// the subject into extra RDNs.
 					string subjectName = string.Format("CN={0}", HelperUtils.EscapeRDNValue(SelfSignedFQDN));
-					CX500DistinguishedName cX500DistinguishedName = (CX500DistinguishedName)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("884E2003-217D-11DA-B2A4-000E7BBB2B09")));
+					CX500DistinguishedName cX500DistinguishedName = new CX500DistinguishedName();
 					cX500DistinguishedName.Encode(subjectName, X500NameFlags.XCN_CERT_X500_NAME_STR);
 					// Creates a 2048-bit RSA SChannel key with 365-day validity. The FQDN is
 					// passed as the only name in the list, alongside the CN.

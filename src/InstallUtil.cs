@@ -1,0 +1,6 @@
+namespace ProxyHelperManaged
+{
+	public class InstallUtil
+	{
+	}
+}

@@ -1,0 +1,10 @@
+CREATE TABLE Config (Name nvarchar(100) NOT NULL PRIMARY KEY, Value nvarchar(400) NOT NULL);
+CREATE TABLE PIMSettings (Name nvarchar(100) NOT NULL PRIMARY KEY, Value nvarchar(1000) NOT NULL);
+CREATE TABLE GatewaySettings (Name nvarchar(100) NOT NULL PRIMARY KEY, Value nvarchar(1000) NOT NULL);
+CREATE TABLE GatewayProtocols (Protocol nvarchar(20) NOT NULL PRIMARY KEY, Port bigint NOT NULL, Enabled bit NOT NULL);
+CREATE TABLE GatewayCertificate (RawData varbinary(8000) NOT NULL, EncodingType int NOT NULL, CommonName nvarchar(400) NOT NULL, Hash varbinary(64) NOT NULL, NotBefore datetime NOT NULL, NotAfter datetime NOT NULL);
+CREATE TABLE ComponentCompatibility (ComponentType int NOT NULL PRIMARY KEY, CompatibleVersion int NOT NULL);
+CREATE TABLE Components (WorkstationId uniqueidentifier NOT NULL, ComponentType int NOT NULL, InstalledBy nvarchar(256) NOT NULL, InstalledDate datetime NOT NULL, RunAs nvarchar(256) NOT NULL, ServerName nvarchar(256) NOT NULL, Version nvarchar(50) NOT NULL, PRIMARY KEY (WorkstationId, ComponentType));
+INSERT INTO Config (Name, Value) VALUES ('SchemaVersion', '1004155');
+INSERT INTO ComponentCompatibility (ComponentType, CompatibleVersion) VALUES (1, 1004155), (2, 1004108), (3, 1003978);
+INSERT INTO GatewayProtocols (Protocol, Port, Enabled) VALUES ('SSL', 443, 0);
