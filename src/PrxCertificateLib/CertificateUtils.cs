@@ -135,7 +135,8 @@ namespace PrxCertificateLib
 			store.Open(OpenFlags.ReadOnly);
 			try
 			{
-				return store.Certificates;
+				// A copy: Mono's Close empties the collection that Certificates handed out.
+				return new X509Certificate2Collection(store.Certificates);
 			}
 			finally
 			{
