@@ -25,7 +25,7 @@ namespace ProxyHelperManaged.Tests
 			DeleteStoredHash();
 		}
 
-		private static void DeleteStoredHash()
+		internal static void DeleteStoredHash()
 		{
 			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CommonHelper.REGKEY_SOFTWARE_PROXYV10_HKLM + "\\" + CommonHelper.PROXYV10_COMMON_REG_PATH, true))
 			{

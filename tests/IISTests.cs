@@ -30,10 +30,7 @@ namespace ProxyHelperManaged.Tests
 		{
 			File.Delete(configFile);
 			Registry.LocalMachine.DeleteSubKeyTree(ComponentsKey, false);
-			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CommonHelper.REGKEY_SOFTWARE_PROXYV10_HKLM + "\\" + CommonHelper.PROXYV10_COMMON_REG_PATH, true))
-			{
-				key?.DeleteValue(CommonHelper.REG_NAM_CERTIFICATE_HASH, false);
-			}
+			CertificateTests.DeleteStoredHash();
 		}
 
 		private static Site WebConsoleSite()
