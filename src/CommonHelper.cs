@@ -384,6 +384,7 @@ namespace ProxyHelperManaged
 			{
 				msi.ReportDiagnostic("Exception", string.Format("{0}", ex2.ToString()));
 				msi.SetProperty("GenericErrorMessage", string.Format("{0} (encountered error : {1})", msi.GetProperty("PROXY_EMSG_INVALID_DATABASE"), ex2.Message));
+				curValue = "";
 			}
 			msi.Log("Farm database version: {0}", curValue);
 			// An empty value tells the installer that the database failed validation.
@@ -581,7 +582,9 @@ namespace ProxyHelperManaged
 							msi.SetProperty("PROXY_PIM_SITE_NAME", (string)siteName);
 							msi.SetProperty("PROXY_PIM_SITE_PORT", (string)sitePort);
 						}
+						productKey.Close();
 					}
+					softwareKey.Close();
 				}
 			}
 			catch (Exception ex)

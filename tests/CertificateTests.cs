@@ -50,6 +50,7 @@ namespace ProxyHelperManaged.Tests
 		[Fact]
 		public void CreateOrRegisterCommonCertificateCreatesOnceThenReuses()
 		{
+			DeleteStoredHash();
 			CommonHelper helper = new CommonHelper(msi);
 			helper.CreateOrRegisterCommonCertificate(fqdn, "Test certificate");
 			X509Certificate2 certificate = Assert.Single(CertificatesFor(fqdn));
