@@ -136,11 +136,11 @@ namespace ProxyHelperManaged
 					// The FQDN is escaped so characters such as commas or plus signs cannot split
 					// the subject into extra RDNs.
 					string subjectName = string.Format("CN={0}", HelperUtils.EscapeRDNValue(SelfSignedFQDN));
-					CX500DistinguishedName cX500DistinguishedName = new CX500DistinguishedName();
-					cX500DistinguishedName.Encode(subjectName, X500NameFlags.XCN_CERT_X500_NAME_STR);
+					CX500DistinguishedName distinguishedName = new CX500DistinguishedName();
+					distinguishedName.Encode(subjectName, X500NameFlags.XCN_CERT_X500_NAME_STR);
 					// Creates a 2048-bit RSA SChannel key with 365-day validity. The FQDN is
 					// passed as the only name in the list, alongside the CN.
-					thumbprint = certificateUtils.CreateSelfSignedCertificate(cX500DistinguishedName, new List<string>
+					thumbprint = certificateUtils.CreateSelfSignedCertificate(distinguishedName, new List<string>
 					{
 						SelfSignedFQDN
 					}, SelfSignedFriendlyName, AddToTrustedRoots, CertificateUtils.ProviderType.Microsoft_RSA_SChannel, 2048, 365);
@@ -165,7 +165,7 @@ namespace ProxyHelperManaged
 			try
 			{
 				msi.Log("Creating IIS configuration object {0}", IISVersion);
-				IISCfg iISCfg = IISCfg.CreateInstance(msi, IISVersion);
+				IISCfg iisCfg = IISCfg.CreateInstance(msi, IISVersion);
 				msi.Log("Opening common configuration");
 				byte[] certificateHash = new CommonProductConfiguration(openForWrite: true).CertificateHash;
 				List<long> portList = new List<long>();
@@ -176,7 +176,7 @@ namespace ProxyHelperManaged
 				{
 					portList.Add(long.Parse(port));
 				}
-				iISCfg.ConfigureWebSiteAsSSL(WebSiteName, certificateHash, portList);
+				iisCfg.ConfigureWebSiteAsSSL(WebSiteName, certificateHash, portList);
 			}
 			catch (Exception ex)
 			{
@@ -268,20 +268,20 @@ namespace ProxyHelperManaged
 
 		public void ConfigureGatewaySSLProtocol(long Port, bool Enable, PrxDbConnectionInfo DbConnectionInfo)
 		{
-			FarmDbInfo dB = null;
+			FarmDbInfo db = null;
 			try
 			{
 				msi.Log("ConfigureGatewaySSLProtocol: {0}", Port);
-				dB = new FarmDbInfo(DbConnectionInfo);
+				db = new FarmDbInfo(DbConnectionInfo);
 				// A port of 0 means the stored port is left as it is, and only the enabled flag is
 				// changed.
 				if (Port != 0) {
 					msi.Log("ConfigureGatewaySSLProtocol: configuring port");
-					dB.SetGatewayProtocolPort("SSL", Port);
+					db.SetGatewayProtocolPort("SSL", Port);
 				}
 
 				msi.Log("ConfigureGatewaySSLProtocol: configuring protocol");
-				dB.EnableGatewayProtocol("SSL", Enable);
+				db.EnableGatewayProtocol("SSL", Enable);
 			}
 			catch (Exception ex)
 			{
@@ -349,11 +349,11 @@ namespace ProxyHelperManaged
 		public void ValidateFarmDatabase(PrxDbConnectionInfo DbConnectionInfo, string ComponentType)
 		{
 			string curValue = "";
-			FarmDbInfo dB = null;
+			FarmDbInfo db = null;
 			try
 			{
-				dB = new FarmDbInfo(DbConnectionInfo);
-				curValue = dB.GetConfigItem("SchemaVersion");
+				db = new FarmDbInfo(DbConnectionInfo);
+				curValue = db.GetConfigItem("SchemaVersion");
 			}
 			catch(Exception ex)
 			{
@@ -372,7 +372,7 @@ namespace ProxyHelperManaged
 				{
 					msi.SetProperty("GenericErrorMessage", msi.GetProperty("PROXY_EMSG_INVALID_DATABASE"));
 				}
-				else if (IsComponentInstanceAlreadyInstalled(dB, ComponentType))
+				else if (IsComponentInstanceAlreadyInstalled(db, ComponentType))
 				{
 					msi.SetProperty("GenericErrorMessage", msi.GetProperty("PROXY_EMSG_FOUND_ANOTHER_INSTANCE", raw: true));
 					// Clearing the version marks the database invalid, because another instance of
@@ -443,8 +443,8 @@ namespace ProxyHelperManaged
 		{
 			try
 			{
-				string sMOVersion = Util.VerifyValidSqlSMO();
-				msi.SetProperty("MS_SQL_SMO_VERSION", sMOVersion);
+				string smoVersion = Util.VerifyValidSqlSMO();
+				msi.SetProperty("MS_SQL_SMO_VERSION", smoVersion);
 			}
 			catch (Exception ex)
 			{
@@ -462,11 +462,11 @@ namespace ProxyHelperManaged
 			try
 			{
 				msi.Log("Creating IIS configuration object {0}", IISVersion);
-				IISCfg iISCfg = IISCfg.CreateInstance(msi, IISVersion);
+				IISCfg iisCfg = IISCfg.CreateInstance(msi, IISVersion);
 				List<string> missingComponents;
 				// A null IIS object is treated as "nothing to check". The missing component names
 				// are returned to the installer as a comma-separated list.
-				if (iISCfg != null && !iISCfg.VerifyRequiredComponents(out missingComponents))
+				if (iisCfg != null && !iisCfg.VerifyRequiredComponents(out missingComponents))
 				{
 					msi.SetProperty("MISSING_IIS_COMPONENTS", string.Join(", ", missingComponents.ToArray()));
 				}
@@ -595,17 +595,17 @@ namespace ProxyHelperManaged
 
 		public void ConfigureWebSitePathAndRootAppPool(string IISVersion, string WebSiteName, string NewPath, string NewPool)
 		{
-			IISCfg iISCfg = IISCfg.CreateInstance(msi, IISVersion);
-			long siteId = iISCfg.FindWebSiteId(WebSiteName);
-			iISCfg.SetWebSitePath(siteId, NewPath);
-			iISCfg.ConfigureWebApplicationAppPool(WebSiteName, "/", NewPool);
+			IISCfg iisCfg = IISCfg.CreateInstance(msi, IISVersion);
+			long siteId = iisCfg.FindWebSiteId(WebSiteName);
+			iisCfg.SetWebSitePath(siteId, NewPath);
+			iisCfg.ConfigureWebApplicationAppPool(WebSiteName, "/", NewPool);
 		}
 
 		public void DeleteWebSite(string IISVersion, string WebSiteName)
 		{
-			IISCfg iISCfg = IISCfg.CreateInstance(msi, IISVersion);
-			long siteId = iISCfg.FindWebSiteId(WebSiteName);
-			iISCfg.DeleteWebSite(siteId);
+			IISCfg iisCfg = IISCfg.CreateInstance(msi, IISVersion);
+			long siteId = iisCfg.FindWebSiteId(WebSiteName);
+			iisCfg.DeleteWebSite(siteId);
 		}
 
 		public bool IsIdentityManagerPresent()
@@ -646,11 +646,11 @@ namespace ProxyHelperManaged
 				{
 					port = WebSitePorts[0];
 				}
-				FarmDbInfo dB = null;
+				FarmDbInfo db = null;
 				string internalSettingName = "";
 				string externalSettingName = "";
 				string settingValue = "";
-				dB = new FarmDbInfo(DbConnectionInfo);
+				db = new FarmDbInfo(DbConnectionInfo);
 				if (CurrentProduct == PRODUCT_GATEWAY)
 				{
 					internalSettingName = "GatewaySpecifierInternal";
@@ -674,23 +674,23 @@ namespace ProxyHelperManaged
 				}
 				if (CurrentProduct == PRODUCT_PIM || CurrentProduct == PRODUCT_WEBCONSOLE)
 				{
-					string currentValue = dB.GetPIMSetting(internalSettingName);
+					string currentValue = db.GetPIMSetting(internalSettingName);
 					msi.Log("UpdateFQDNEntry: Current int value='{0}' (type={1})", currentValue, currentValue.GetType().ToString());
 					// Existing settings are never overwritten. A value is written only when the
 					// stored one is empty.
 					if (currentValue == "")
 					{
 						msi.Log("UpdateFQDNEntry: Setting int {0}={1}", internalSettingName, settingValue);
-						dB.SetPIMSetting(internalSettingName, settingValue);
+						db.SetPIMSetting(internalSettingName, settingValue);
 					}
 					if (externalSettingName != "")
 					{
-						currentValue = dB.GetPIMSetting(externalSettingName);
+						currentValue = db.GetPIMSetting(externalSettingName);
 						msi.Log("UpdateFQDNEntry: Current ext value='{0}' (type={1})", currentValue, currentValue.GetType().ToString());
 						if (currentValue == "")
 						{
 							msi.Log("UpdateFQDNEntry: Setting {0}={1}", externalSettingName, settingValue);
-							dB.SetPIMSetting(externalSettingName, settingValue);
+							db.SetPIMSetting(externalSettingName, settingValue);
 						}
 					}
 				}
@@ -698,19 +698,19 @@ namespace ProxyHelperManaged
 				{
 					// The Gateway branch writes the FQDN on its own. This branch is also reached
 					// for any unrecognised product, with empty setting names.
-					string currentValue = dB.GetGatewaySetting(internalSettingName);
+					string currentValue = db.GetGatewaySetting(internalSettingName);
 					msi.Log("UpdateFQDNEntry: Current int value='{0}' (type={1})", currentValue, currentValue.GetType().ToString());
 					if (currentValue == "")
 					{
 						msi.Log("UpdateFQDNEntry: Setting int {0}={1}", internalSettingName, settingValue);
-						dB.SetGatewaySetting(internalSettingName, settingValue);
+						db.SetGatewaySetting(internalSettingName, settingValue);
 					}
-					currentValue = dB.GetGatewaySetting(externalSettingName);
+					currentValue = db.GetGatewaySetting(externalSettingName);
 					msi.Log("UpdateFQDNEntry: Current ext value='{0}' (type={1})", currentValue, currentValue.GetType().ToString());
 					if (currentValue == "")
 					{
 						msi.Log("UpdateFQDNEntry: Setting {0}={1}", externalSettingName, settingValue);
-						dB.SetGatewaySetting(externalSettingName, settingValue);
+						db.SetGatewaySetting(externalSettingName, settingValue);
 					}
 				}
 			}
@@ -798,7 +798,7 @@ namespace ProxyHelperManaged
 			}
 			try
 			{
-				FarmDbInfo dB = new FarmDbInfo(DbConnectionInfo);
+				FarmDbInfo db = new FarmDbInfo(DbConnectionInfo);
 				prxComponent = new PrxComponent();
 				// ComponentType is a numeric string. A non-numeric value throws, and the catch
 				// reports it as a database write error and rethrows.
@@ -809,7 +809,7 @@ namespace ProxyHelperManaged
 				prxComponent.ServerName = HelperUtils.GetMachineFQDN();
 				prxComponent.Version = Version;
 				prxComponent.WorkstationId = workstationId;
-				dB.SetComponentTable(prxComponent);
+				db.SetComponentTable(prxComponent);
 			}
 			catch (Exception ex2)
 			{
