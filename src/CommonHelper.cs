@@ -171,8 +171,7 @@ namespace ProxyHelperManaged
 				List<long> portList = new List<long>();
 				// Ports is a comma-separated list such as "443,8443". An empty or non-numeric
 				// entry makes long.Parse throw, which leads to the OK/Cancel dialog below.
-				string[] portStrings = Ports.Split(',');
-				foreach (string port in portStrings)
+				foreach (string port in Ports.Split(','))
 				{
 					portList.Add(long.Parse(port));
 				}
@@ -231,11 +230,10 @@ namespace ProxyHelperManaged
 		{
 			try
 			{
-				byte[] certificateHash;
 				msi.Log("Getting common config");
 				CommonProductConfiguration commonProductConfiguration = new CommonProductConfiguration(openForWrite: true);
 				CertificateUtils certificateUtils = new CertificateUtils();
-				certificateHash = commonProductConfiguration.CertificateHash;
+				byte[] certificateHash = commonProductConfiguration.CertificateHash;
 				if (certificateHash != null)
 				{
 					msi.Log("Getting certificate info");
@@ -268,11 +266,10 @@ namespace ProxyHelperManaged
 
 		public void ConfigureGatewaySSLProtocol(long Port, bool Enable, PrxDbConnectionInfo DbConnectionInfo)
 		{
-			FarmDbInfo db = null;
 			try
 			{
 				msi.Log("ConfigureGatewaySSLProtocol: {0}", Port);
-				db = new FarmDbInfo(DbConnectionInfo);
+				FarmDbInfo db = new FarmDbInfo(DbConnectionInfo);
 				// A port of 0 means the stored port is left as it is, and only the enabled flag is
 				// changed.
 				if (Port != 0) {
@@ -302,8 +299,7 @@ namespace ProxyHelperManaged
 				return "";
 			}
 			StringBuilder stringBuilder = new StringBuilder();
-			byte[] bytes = Value;
-			foreach (byte byteValue in bytes)
+			foreach (byte byteValue in Value)
 			{
 				stringBuilder.AppendFormat("{0:x2}", byteValue);
 			}
@@ -646,11 +642,10 @@ namespace ProxyHelperManaged
 				{
 					port = WebSitePorts[0];
 				}
-				FarmDbInfo db = null;
 				string internalSettingName = "";
 				string externalSettingName = "";
 				string settingValue = "";
-				db = new FarmDbInfo(DbConnectionInfo);
+				FarmDbInfo db = new FarmDbInfo(DbConnectionInfo);
 				if (CurrentProduct == PRODUCT_GATEWAY)
 				{
 					internalSettingName = "GatewaySpecifierInternal";
@@ -779,7 +774,6 @@ namespace ProxyHelperManaged
 
 		public void SetDbComponentEntry(PrxDbConnectionInfo DbConnectionInfo, string Version, string ComponentType, string ProductName, string account)
 		{
-			PrxComponent prxComponent = null;
 			Guid workstationId;
 			try
 			{
@@ -799,7 +793,7 @@ namespace ProxyHelperManaged
 			try
 			{
 				FarmDbInfo db = new FarmDbInfo(DbConnectionInfo);
-				prxComponent = new PrxComponent();
+				PrxComponent prxComponent = new PrxComponent();
 				// ComponentType is a numeric string. A non-numeric value throws, and the catch
 				// reports it as a database write error and rethrows.
 				prxComponent.ComponentType = int.Parse(ComponentType);
