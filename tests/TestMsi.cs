@@ -1,5 +1,4 @@
 using ProxyDbHelper;
-using ProxyHelperManaged;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
